@@ -161,7 +161,8 @@ namespace StandIn
         object Members(Connection c, JObject q, Action<User> change)
         {
             string[] ids = ((string)q["user_id"]).Split(',');
-            data.users.FindAll(u => ids.Contains(u.user_id) && Group(c).users.Contains(u.user_id)).ForEach(change);
+            List<string> members = Group(c).users;
+            data.users.FindAll(u => ids.Contains(u.user_id) && members.Contains(u.user_id)).ForEach(change);
             return null;
         }
 
