@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using Socket.DataPackRecive;
 using Socket.MsgHandler;
 using Socket.SocketBase;
@@ -84,11 +86,17 @@ public class CaiShenMsgHanlerTests
     }
 
     [Fact]
-    public void SecondLoginOfTheSameAccountQuitsTheFirst()
+    public void SecondLoginOfTheSameAccountOrAClosedConnectionQuitsTheLogin()
     {
         CaiShenMsgHanler first = LogIn("wangwu");
         Task quit = On(raised => first.EventQuitLogin += raised);
         LogIn("wangwu");
+        Done(quit);
+        TcpListener closing = new TcpListener(IPAddress.Loopback, 0);
+        closing.Start();
+        CaiShenMsgHanler client = new CaiShenMsgHanler("127.0.0.1", ((IPEndPoint)closing.LocalEndpoint).Port, "test", msgBox);
+        quit = On(raised => client.EventQuitLogin += raised);
+        closing.AcceptSocket().Close();
         Done(quit);
     }
 

@@ -24,7 +24,7 @@ namespace Socket.MsgHandler
         public event Action<PlanUpdatePush> EventPlanUpdatePush;
 
         /// <summary>
-        /// 帐号在别处登录
+        /// 帐号在别处登录，或与服务器的连接已断开
         /// </summary>
         public event Action EventQuitLogin;
 

@@ -118,6 +118,9 @@ namespace Socket.SocketBase
                 }
                 if (r == 0)
                 {
+                    //连接已断开
+                    if (SocketNotClose)
+                        QuitLogin();
                     continue;
                 }
                 byte[] pks = bytes.Take(r).ToArray();
@@ -150,9 +153,9 @@ namespace Socket.SocketBase
         }
 
         /// <summary>
-        /// 注销接收到的退出登录
+        /// 注销接收到的退出登录，或连接已断开
         /// </summary>
-        protected void QuitLogin()
+        protected virtual void QuitLogin()
         {
             SocketNotClose = false;
             ServerSocket.Shutdown(SocketShutdown.Both);
@@ -381,7 +384,7 @@ namespace Socket.SocketBase
             if (result.title == "login")
                 _msgBox.Show(result.msg);
         }
-        void QuitLogin()
+        protected override void QuitLogin()
         {
             base.QuitLogin();
             eventQuitLogin?.Invoke();
