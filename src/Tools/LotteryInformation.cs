@@ -33,8 +33,8 @@ namespace Socket.Tools
                 return false;
             else
             {
-                list1.Sort();
-                list2.Sort();
+                list1 = list1.OrderBy(s => s).ToList();
+                list2 = list2.OrderBy(s => s).ToList();
                 int listCount = list1.Count;
                 for (int i = 0; i < listCount; i++)
                 {
