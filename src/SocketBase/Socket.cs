@@ -194,20 +194,20 @@ namespace Socket.SocketBase
             lock (lockObj)
             {
                 if (storage.Length == 0)
-                    if (compreEndByte(bytes, endByte))
+                    if (compareEndByte(bytes, endByte))
                         commlinesData = bytes;
                     else
                     {
-                        CommLinesSpilt spilt = subCommLines(bytes);
-                        storage = spilt.Surplus;
-                        commlinesData = spilt.CommLines;
+                        CommLinesSplit split = subCommLines(bytes);
+                        storage = split.Surplus;
+                        commlinesData = split.CommLines;
                     }
                 else
                 {
                     storage = storage.Concat(bytes).ToArray();
-                    CommLinesSpilt spilt = subCommLines(storage);
-                    storage = spilt.Surplus;
-                    commlinesData = spilt.CommLines;
+                    CommLinesSplit split = subCommLines(storage);
+                    storage = split.Surplus;
+                    commlinesData = split.CommLines;
                 }
             }
             string cs = encoding.GetString(commlinesData);
@@ -228,12 +228,12 @@ namespace Socket.SocketBase
             }
         }
 
-        private bool compreEndByte(byte[] a, byte[] b)
+        private bool compareEndByte(byte[] a, byte[] b)
         {
             int ai = a.Length - 1;
             int bi = b.Length - 1;
-            int zhonggaoi = ai >= bi ? bi : ai;
-            for (int i = 0; i <= zhonggaoi; i++)
+            int shorterLastIndex = ai >= bi ? bi : ai;
+            for (int i = 0; i <= shorterLastIndex; i++)
             {
                 if (a[ai--] != b[bi--])
                     return false;
@@ -241,21 +241,21 @@ namespace Socket.SocketBase
             return true;
         }
 
-        private CommLinesSpilt subCommLines(byte[] bytes)
+        private CommLinesSplit subCommLines(byte[] bytes)
         {
-            CommLinesSpilt spilt = new CommLinesSpilt();
+            CommLinesSplit split = new CommLinesSplit();
             int fenindex = IndexOf(bytes, endByte, 0);
             if (fenindex == -1)
             {
-                spilt.CommLines = new byte[0];
-                spilt.Surplus = bytes;
-                return spilt;
+                split.CommLines = new byte[0];
+                split.Surplus = bytes;
+                return split;
             }
             else
             {
-                spilt.CommLines = bytes.Take(fenindex + endByte.Length).ToArray();
-                spilt.Surplus = bytes.Skip(fenindex + endByte.Length).ToArray();
-                return spilt;
+                split.CommLines = bytes.Take(fenindex + endByte.Length).ToArray();
+                split.Surplus = bytes.Skip(fenindex + endByte.Length).ToArray();
+                return split;
             }
         }
         internal int IndexOf(byte[] srcBytes, byte[] searchBytes, int startIndex = 0)
@@ -266,24 +266,24 @@ namespace Socket.SocketBase
             if (srcBytes.Length == 0) { return -1; }
             if (searchBytes.Length == 0) { return -1; }
             if (srcBytes.Length < searchBytes.Length) { return -1; }
-            byte[] srcrver = srcBytes.Reverse().ToArray();
-            byte[] searchBytesrver = searchBytes.Reverse().ToArray();
+            byte[] srcReversed = srcBytes.Reverse().ToArray();
+            byte[] searchBytesReversed = searchBytes.Reverse().ToArray();
             //扫描索引小于总长度-匹配数组（避免出现索引溢出）
-            for (int j = startIndex; j < srcrver.Length - searchBytesrver.Length; j++)
+            for (int j = startIndex; j < srcReversed.Length - searchBytesReversed.Length; j++)
             {
                 //扫描数组第一个符合，缩小后续扫描范围
-                if (srcrver[j] == searchBytesrver[0])
+                if (srcReversed[j] == searchBytesReversed[0])
                 {
                     //只有1长度的一致返回。
-                    if (searchBytesrver.Length == 1)
+                    if (searchBytesReversed.Length == 1)
                     {
                         return j;
                     }
                     //开始扫描相符的区域
                     bool find = true;
-                    for (int i = 1; i < searchBytesrver.Length; i++)
+                    for (int i = 1; i < searchBytesReversed.Length; i++)
                     {
-                        if (srcrver[j + i] != searchBytesrver[i])
+                        if (srcReversed[j + i] != searchBytesReversed[i])
                         {
                             find = false;
                             break;
@@ -306,7 +306,7 @@ namespace Socket.SocketBase
             return System.Text.RegularExpressions.Regex.Split(input, pattern);
         }
     }
-    class CommLinesSpilt
+    class CommLinesSplit
     {
         public byte[] CommLines;
         public byte[] Surplus;
@@ -354,11 +354,11 @@ namespace Socket.SocketBase
                     }
                     if(result.EndsWith("heartbeat"))
                     {
-                        PushToView(new ScoketData() { data = "", title = "heartbeat" });
+                        PushToView(new SocketData() { data = "", title = "heartbeat" });
                         continue;
                     }
                     Console.WriteLine(DateTime.Now.ToString("hh-mm-ss") + result);
-                    ScoketData ret = Newtonsoft.Json.JsonConvert.DeserializeObject<ScoketData>(result);
+                    SocketData ret = Newtonsoft.Json.JsonConvert.DeserializeObject<SocketData>(result);
                     switch (ret.code)
                     {
                         case 200: PushToView(ret); break;
@@ -373,13 +373,13 @@ namespace Socket.SocketBase
         }
         #endregion
 
-        void PushToView(ScoketData result)
+        void PushToView(SocketData result)
         {
             //线程池不会阻塞线程接收
             ThreadPool.QueueUserWorkItem(delegate {
                 _msgAnalytic.ReceiveAnalyticDataToView(result.data?.ToString(), result.title);});
         }
-        void Expired(ScoketData result)
+        void Expired(SocketData result)
         {
             if (result.title == "login")
                 _msgBox.Show(result.msg);
@@ -390,7 +390,7 @@ namespace Socket.SocketBase
             eventQuitLogin?.Invoke();
         }
     }
-    class ScoketData
+    class SocketData
     {
         public string msg;
         public string title;
