@@ -13,7 +13,7 @@ class ConsoleMsgBox : IMsgBox
         Shown.Set();
     }
 
-    public void Show(string v1, string v2, string msg) => Show(v1);
+    public void Show(string msg, string title, string response) => Show(msg);
 }
 
 static class Program

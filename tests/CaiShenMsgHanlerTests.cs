@@ -13,7 +13,7 @@ class RecordingMsgBox : IMsgBox
 
     public void Show(string msg) => shown.Add(msg);
 
-    public void Show(string v1, string v2, string msg) => shown.Add(v1);
+    public void Show(string msg, string title, string response) => shown.Add(msg);
 
     public string Next() => shown.TryTake(out string msg, 5000) ? msg : null;
 }

@@ -6,6 +6,6 @@ namespace Socket.SocketBase
     public interface IMsgBox
     {
         void Show(string msg);
-        void Show(string v1, string v2, string msg);
+        void Show(string msg, string title, string response);
     }
 }
