@@ -8,12 +8,11 @@ using System.Text;
 
 namespace Socket.Tools
 {
-    static class EncryptionAndDecryptiondLgorithm
+    static class EncryptionAndDecryptionAlgorithm
     {
         public static string Encrypt(this string cleartext, string password)
         {
             string VectorPassword = "f0cee51648bd6424248131d3a0d36db8";
-            string Result;
             char[] keyPassword = new char[8];
             if (password.Length > 8)
             {
@@ -40,8 +39,7 @@ namespace Socket.Tools
             byte[] buffer = memoryStream.ToArray();
             memoryStream.Dispose();
             symmetricAlgorithm.Clear();
-            Result = Convert.ToBase64String(buffer);
-            return Result;
+            return Convert.ToBase64String(buffer);
         }
 
         /// <summary>
