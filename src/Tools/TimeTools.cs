@@ -28,26 +28,26 @@ namespace Socket.Tools
         }
         public static string LotteryTime(TimeSpan time)
         {
-            string hiuju;
+            string timeText;
             if (time.Hours > 0)
             {
-                hiuju = time.Hours.ToString().PadLeft(2, '0') + ":"
+                timeText = time.Hours.ToString().PadLeft(2, '0') + ":"
                     + time.Minutes.ToString().PadLeft(2, '0') + ":"
                     + time.Seconds.ToString().PadLeft(2, '0');
             }
             else if (time.Minutes > 0)
             {
-                hiuju = time.Minutes.ToString().PadLeft(2, '0') + ":"
+                timeText = time.Minutes.ToString().PadLeft(2, '0') + ":"
                     + time.Seconds.ToString().PadLeft(2, '0');
             }
             else if (time.Seconds > 0)
             {
-                hiuju = time.Minutes.ToString().PadLeft(2, '0') + ":"
+                timeText = time.Minutes.ToString().PadLeft(2, '0') + ":"
                     + time.Seconds.ToString().PadLeft(2, '0');
             }
             else
-                hiuju = "获取中……";
-            return hiuju;
+                timeText = "获取中……";
+            return timeText;
         }
     }
 }
