@@ -12,7 +12,7 @@ namespace Socket.MsgHandler
         public event Action EventScoreRef;
         private int _score;
 
-        public PostAdminQun GetAdminQun { get { if (adminQun != null) return adminQun; else return null; } }
+        public PostAdminQun GetAdminQun => adminQun;
         public int Score { get => _score; set { _score = value; EventScoreRef?.Invoke(); } }
         public event Action<List<FoundQunList>> EventGroupItemsLoadComPletion;
         public event Action EventAdminQunUpdate;
@@ -165,8 +165,7 @@ namespace Socket.MsgHandler
                     return;
                 }
                 NoQun = false;
-                PostAdminQun adminQun = this.Json<PostAdminQun>(data);
-                this.adminQun = adminQun;
+                adminQun = this.Json<PostAdminQun>(data);
                 EventAdminQunUpdate?.Invoke();
                 hasPostAdminQun = true;
                 _eventExChangeQunToPostAdminQun?.Invoke();
