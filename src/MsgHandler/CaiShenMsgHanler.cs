@@ -239,10 +239,10 @@ namespace Socket.MsgHandler
             {
                 base.ReceivePlanUpdatePush(data);
             }
-            var l = QQLotteryList.FindAll(i => result.lid == i.LotteryId);
-            if (l.Count != 0)
+            var pushedLotteries = QQLotteryList.FindAll(i => result.lid == i.LotteryId);
+            if (pushedLotteries.Count != 0)
             {
-                l.ForEach(i =>
+                pushedLotteries.ForEach(i =>
                 {
                     _server.GetPlanResultForQQ(i.Phasecount, i.Planer, Newtonsoft.Json.JsonConvert.SerializeObject(i.Planname), i.LotteryId);
                 });

@@ -84,13 +84,13 @@ namespace Socket.SocketBase
             {
                 if (SendMsgs.Count() > 0)
                 {
-                    string msgs = "";
+                    string msg = "";
                     lock (objSend)
                     {
-                        msgs = SendMsgs[0];
-                        SendMsgs.Remove(msgs);
+                        msg = SendMsgs[0];
+                        SendMsgs.Remove(msg);
                     }
-                    SendMsg(msgs);
+                    SendMsg(msg);
                 }
                 Thread.Sleep(100);
             }
