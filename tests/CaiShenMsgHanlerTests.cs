@@ -18,7 +18,7 @@ class RecordingMsgBox : IMsgBox
     public string Next() => shown.TryTake(out string msg, 5000) ? msg : null;
 }
 
-/// <summary>Each job of CaiShenMsgHanler against a stand-in of its own, drawing every half second.</summary>
+/// <summary>Each public call and event of CaiShenMsgHanler against a stand-in of its own, drawing every half second.</summary>
 public class CaiShenMsgHanlerTests
 {
     readonly int port = new StandIn.Server().Start(0, 0.5);
